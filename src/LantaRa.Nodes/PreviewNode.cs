@@ -429,7 +429,7 @@ namespace LantaRa.Nodes
                 return "";
 
             var destinationShortcutPath = GetUnusedPDResultFilePath(extension + ".lnk");
-            dynamic shell = Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("72C24DD5-D70A-438B-8A42-98424B88AFB8")));
+            dynamic shell = new IWshRuntimeLibrary.WshShell();
             dynamic shortcut = shell.CreateShortcut(destinationShortcutPath);
             shortcut.TargetPath = GetPreviewResultFilePath(extension);
             shortcut.Save();
@@ -455,7 +455,7 @@ namespace LantaRa.Nodes
             if (String.IsNullOrEmpty(GetPreviewResultFilePath(extension)))
                 return;
 
-            dynamic shell = Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("72C24DD5-D70A-438B-8A42-98424B88AFB8")));
+            dynamic shell = new IWshRuntimeLibrary.WshShell();
             var msfFileName = Path.GetFileName(MiscUtils.GetPDResultFileBase(WorkflowID, ProcessingServices));
 
             var destinationShortcutPath = Path.Combine(GetWorkingDirectory(), msfFileName + "_" + extension + ".lnk");

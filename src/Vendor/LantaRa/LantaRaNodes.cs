@@ -1,20 +1,96 @@
 using System;
 using System.Collections.Generic;
+using System.Data.SQLite;
 using System.Diagnostics;
 using System.Globalization;
+using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Xml.Linq;
 using Microsoft.Win32;
 using Thermo.Magellan.BL.Data;
 using Thermo.Magellan.BL.Processing;
 using Thermo.Magellan.BL.Processing.Interfaces;
+using Thermo.Magellan.MassSpec;
 
 namespace LantaRa.Nodes
 {
     #region helper classes
     #region parameter sets
+
+    public class ParameterSet
+    {
+        private readonly List<string> _keys = new List<string>();
+        private readonly Dictionary<string, string> _values = new Dictionary<string, string>();
+
+        public void Set(string key, string value)
+        {
+            if (!_values.ContainsKey(key))
+            {
+                _keys.Add(key);
+            }
+            _values[key] = value ?? "";
+        }
+
+        public void WriteToJavaStylePropertiesFile(string path)
+        {
+            StringBuilder sb = new StringBuilder();
+            foreach (string key in _keys)
+            {
+                sb.Append(EscapeForJavaProperties(key, true)).Append('=').Append(EscapeForJavaProperties(_values[key], false)).Append("\r\n");
+            }
+            File.WriteAllText(path, sb.ToString(), Encoding.ASCII);
+        }
+
+        // Java .properties escaping: line breaks, backslashes, separators and non-ASCII characters
+        private static string EscapeForJavaProperties(string str, bool isKey)
+        {
+            StringBuilder sb = new StringBuilder();
+            for (int i = 0; i < str.Length; i++)
+            {
+                char c = str[i];
+                switch (c)
+                {
+                    case '\\': sb.Append("\\\\"); break;
+                    case '\n': sb.Append("\\n"); break;
+                    case '\r': sb.Append("\\r"); break;
+                    case '\t': sb.Append("\\t"); break;
+                    case '\f': sb.Append("\\f"); break;
+                    case '=':
+                    case ':':
+                    case '#':
+                    case '!':
+                        sb.Append('\\').Append(c); break;
+                    case ' ':
+                        sb.Append(isKey || i == 0 ? "\\ " : " "); break;
+                    default:
+                        if (c < 0x20 || c > 0x7e) { sb.Append("\\u").Append(((int)c).ToString("X4")); }
+                        else { sb.Append(c); }
+                        break;
+                }
+            }
+            return sb.ToString();
+        }
+    }
+
+    public class ByonicParameterSet : ParameterSet
+    {
+        // Standalone Byonic's unit numbers, in the order of the node's Subset "Da|ppm"
+        public enum ByonicMassToleranceUnitEnum
+        {
+            Da = 0,
+            ppm = 1
+        }
+
+        public static void ParseMassToleranceParameter(MassToleranceParameter parameter, out double value, out ByonicMassToleranceUnitEnum unit)
+        {
+            value = parameter.Value.Tolerance;
+            unit = parameter.Value.Unit == MassToleranceUnit.Da ? ByonicMassToleranceUnitEnum.Da : ByonicMassToleranceUnitEnum.ppm;
+        }
+    }
 
     public class PreviewParameterSet : ParameterSet
     {
@@ -93,6 +169,245 @@ namespace LantaRa.Nodes
     }
     #endregion
     #region misc classes
+
+    public static class MiscUtils
+    {
+        private const int MaxShortenedFileNameLength = 40;
+
+        // Index of the list parameter's value in its Subset
+        public static int ConvertToInt(ReadOnlyStringListParameter parameter)
+        {
+            return parameter.PossibleValues.IndexOf(parameter.Value);
+        }
+
+        public static int ConvertToInt(BooleanParameter parameter)
+        {
+            return parameter.Value ? 1 : 0;
+        }
+
+        public static int ConvertToInt(Enum value)
+        {
+            return Convert.ToInt32(value, CultureInfo.InvariantCulture);
+        }
+
+        public static int ConvertToInt(string str)
+        {
+            return int.Parse(str.Trim(), CultureInfo.InvariantCulture);
+        }
+
+        public static double ConvertToDouble(string str, double defaultValue)
+        {
+            double value;
+            return double.TryParse(str, NumberStyles.Float, CultureInfo.InvariantCulture, out value) ? value : defaultValue;
+        }
+
+        public static SQLiteConnection OpenDatabase(string path)
+        {
+            SQLiteConnection connection = new SQLiteConnection("Data Source=" + path);
+            connection.Open();
+            return connection;
+        }
+
+        public static void ExecuteSQLiteNonQuery(SQLiteConnection connection, string commandText)
+        {
+            using (SQLiteCommand command = new SQLiteCommand(commandText, connection))
+            {
+                command.ExecuteNonQuery();
+            }
+        }
+
+        public static byte[] GetByteArray(double[] values)
+        {
+            byte[] bytes = new byte[values.Length * sizeof(double)];
+            Buffer.BlockCopy(values, 0, bytes, 0, bytes.Length);
+            return bytes;
+        }
+
+        public static byte[] GetByteArray(float[] values)
+        {
+            byte[] bytes = new byte[values.Length * sizeof(float)];
+            Buffer.BlockCopy(values, 0, bytes, 0, bytes.Length);
+            return bytes;
+        }
+
+        // Contents of the file, or "" when no file is given
+        public static string ReadTextFile(string path)
+        {
+            return string.IsNullOrEmpty(path) ? "" : File.ReadAllText(path);
+        }
+
+        public static void AddToDictionary<TKey, TValue>(Dictionary<TKey, List<TValue>> dictionary, TKey key, TValue value)
+        {
+            List<TValue> list;
+            if (!dictionary.TryGetValue(key, out list))
+            {
+                list = new List<TValue>();
+                dictionary.Add(key, list);
+            }
+            list.Add(value);
+        }
+
+        // The workflow's result (.msf) file path without its extension
+        public static string GetPDResultFileBase(int workflowID, ProcessingServices processingServices)
+        {
+            string resultFilePath = Path.GetFullPath(processingServices.WorkflowRepository.GetWorkflow().ResultFilePath);
+            return Path.Combine(Path.GetDirectoryName(resultFilePath), Path.GetFileNameWithoutExtension(resultFilePath));
+        }
+
+        public static string GetShortenedPDResultFileNameWithoutExtension(int workflowID, ProcessingServices processingServices)
+        {
+            return StringUtils.ShortenString(Path.GetFileName(GetPDResultFileBase(workflowID, processingServices)), MaxShortenedFileNameLength);
+        }
+
+        // fileBase + extension, with a counter added while that name is taken
+        public static string GetUnusedFilePath(string fileBase, string extension)
+        {
+            string path = fileBase + extension;
+            for (int i = 1; File.Exists(path) || Directory.Exists(path); i++)
+            {
+                path = fileBase + "(" + i.ToString(CultureInfo.InvariantCulture) + ")" + extension;
+            }
+            return path;
+        }
+
+        // A directory next to the result file, named after it; null when none can be had
+        public static string GetUnusedWorkingDirectory(int workflowID, ProcessingServices processingServices, string suffix)
+        {
+            string directory = GetUnusedFilePath(GetPDResultFileBase(workflowID, processingServices), suffix);
+            return Directory.Exists(Path.GetDirectoryName(directory)) ? directory : null;
+        }
+
+        public static void WriteSpectrumInMGFFormat(StreamWriter writer, MassSpectrum spectrum, string title)
+        {
+            writer.WriteLine("BEGIN IONS");
+            writer.WriteLine("TITLE=" + title);
+            if (spectrum.Precursor != null && spectrum.Precursor.MonoisotopicPeakCentroids != null && spectrum.Precursor.MonoisotopicPeakCentroids.Count > 0)
+            {
+                writer.WriteLine("PEPMASS=" + spectrum.Precursor.MonoisotopicPeakCentroids[0].Position.ToString("R", CultureInfo.InvariantCulture));
+            }
+            if (spectrum.Precursor != null && spectrum.Precursor.Charge > 0)
+            {
+                writer.WriteLine("CHARGE=" + spectrum.Precursor.Charge.ToString(CultureInfo.InvariantCulture) + "+");
+            }
+            if (spectrum.Header != null && spectrum.Header.RetentionTimes != null && spectrum.Header.RetentionTimes.Count > 0)
+            {
+                writer.WriteLine("RTINSECONDS=" + (spectrum.Header.RetentionTimes[0] * 60.0).ToString("R", CultureInfo.InvariantCulture));
+            }
+            if (spectrum.PeakCentroids != null)
+            {
+                foreach (MassCentroid peak in spectrum.PeakCentroids)
+                {
+                    writer.WriteLine(peak.Position.ToString("R", CultureInfo.InvariantCulture) + " " + peak.Intensity.ToString("R", CultureInfo.InvariantCulture));
+                }
+            }
+            writer.WriteLine("END IONS");
+            writer.WriteLine();
+        }
+    }
+
+    public static class FastaUtils
+    {
+        // A protein name as Byonic reports it, made a FASTA description line without its '>'
+        public static string AdjustFastaDescriptionLine(string descriptionLine)
+        {
+            return (descriptionLine ?? "").Trim().TrimStart('>').Trim();
+        }
+    }
+
+    public static class PDWorkflowCreator
+    {
+        private const string SpectrumFilesNodeName = "SpectrumFilesNode";
+        private const string SpectrumSelectorNodeName = "SpectrumSelectorNode";
+
+        // Reads the template workflow, sets the named parameters of its Spectrum Files, Spectrum Selector
+        // and JALVEVO-Byonic nodes, and writes the result to outputFilename
+        public static void Create(string templateFilename, string outputFilename, Dictionary<string, string> byonicNodeParams, Dictionary<string, string> spectrumSelectorParams, Dictionary<string, string> spectrumFilesParams)
+        {
+            XDocument workflow = XDocument.Load(templateFilename);
+            string byonicNodeGuid = ((ProcessingNodeAttribute)Attribute.GetCustomAttribute(typeof(ByonicNode), typeof(ProcessingNodeAttribute))).Guid.ToString();
+            foreach (XElement node in workflow.Descendants("WorkflowNode"))
+            {
+                if (string.Equals((string)node.Attribute("Guid"), byonicNodeGuid, StringComparison.OrdinalIgnoreCase))
+                {
+                    SetNodeParameters(node, byonicNodeParams);
+                }
+                else if ((string)node.Attribute("ProcessingNodeName") == SpectrumSelectorNodeName)
+                {
+                    SetNodeParameters(node, spectrumSelectorParams);
+                }
+                else if ((string)node.Attribute("ProcessingNodeName") == SpectrumFilesNodeName)
+                {
+                    SetNodeParameters(node, spectrumFilesParams);
+                }
+            }
+            workflow.Save(outputFilename);
+        }
+
+        private static void SetNodeParameters(XElement node, Dictionary<string, string> parameters)
+        {
+            XElement parametersElement = node.Element("ProcessingNodeParameters");
+            if (parametersElement == null)
+            {
+                parametersElement = new XElement("ProcessingNodeParameters");
+                node.Add(parametersElement);
+            }
+            foreach (KeyValuePair<string, string> parameter in parameters)
+            {
+                XElement parameterElement = parametersElement.Elements("ProcessingNodeParameter").FirstOrDefault(element => (string)element.Attribute("Name") == parameter.Key);
+                if (parameterElement == null)
+                {
+                    parameterElement = new XElement("ProcessingNodeParameter", new XAttribute("Name", parameter.Key));
+                    parametersElement.Add(parameterElement);
+                }
+                parameterElement.Value = parameter.Value;
+            }
+        }
+
+        public static string ConvertToDigestionCleavageSidePD1Point4(int digestCutterType)
+        {
+            return GetByonicNodeSubsetEntry("DigestCutterType", digestCutterType);
+        }
+
+        public static string ConvertToDigestionSpecificityStringPD1Point4(int digestType)
+        {
+            return GetByonicNodeSubsetEntry("DigestType", digestType);
+        }
+
+        // Inverse of ByonicNode.GetMachineTypeAsInt for standalone Byonic 2.9 and later, which numbers
+        // every fragmentation type after CID one higher than the node's list
+        public static string ConvertToFragmentationTypeStringForByonicNode(int machineType)
+        {
+            return GetByonicNodeSubsetEntry("MachineType", machineType >= 2 ? machineType - 1 : 0);
+        }
+
+        public static string ConvertToPPMOrDaString(int unit)
+        {
+            return GetByonicNodeSubsetEntry("PrecursorMassTolerance", unit);
+        }
+
+        // The activation type that the Spectrum Selector assigns to spectra without a recognized one
+        public static string ConvertToFragmentationTypeStringForSpectrumSelectorNode(int machineType)
+        {
+            switch (machineType)
+            {
+                case 0:
+                case 1:
+                    return "CID";
+                case 3:
+                case 4:
+                case 5:
+                    return "ETD";
+                default:
+                    return "HCD";
+            }
+        }
+
+        private static string GetByonicNodeSubsetEntry(string parameterName, int index)
+        {
+            ParameterInfoAttribute parameterInfo = (ParameterInfoAttribute)Attribute.GetCustomAttribute(typeof(ByonicNode).GetField(parameterName), typeof(ParameterInfoAttribute));
+            return parameterInfo.Subset.Split(';', '|')[index];
+        }
+    }
 
     public static class StringUtils
     {
@@ -218,7 +533,7 @@ namespace LantaRa.Nodes
                     argStringSb.Append(StringUtils.SurroundWithDoubleQuotes(s) + " ");
                 }
             }
-            ProcessStartInfo startInfo = new ProcessStartInfo(StringUtils.SurroundWithDoubleQuotes(exe), argStringSb.ToString());
+            ProcessStartInfo startInfo = new ProcessStartInfo(exe, argStringSb.ToString());
             startInfo.UseShellExecute = false;
             startInfo.RedirectStandardInput = redirectStdin;
             if (dataReceivedEventHandler != null)
@@ -244,7 +559,7 @@ namespace LantaRa.Nodes
                     argStringSb.Append(StringUtils.SurroundWithDoubleQuotes(s) + " ");
                 }
             }
-            ProcessStartInfo startInfo = new ProcessStartInfo(StringUtils.SurroundWithDoubleQuotes(exe), argStringSb.ToString());
+            ProcessStartInfo startInfo = new ProcessStartInfo(exe, argStringSb.ToString());
             startInfo.UseShellExecute = false;
             startInfo.RedirectStandardInput = false;
             startInfo.RedirectStandardOutput = true;
