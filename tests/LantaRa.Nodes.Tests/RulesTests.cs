@@ -117,7 +117,7 @@ namespace LantaRa.Nodes.Tests
         public void SuggestedWorkflowHoldsTheGivenValues()
         {
             string output = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".workflow.xml");
-            PDWorkflowCreator.Create(PreviewNode.ByonicWorkflowTemplateName + ".xml", output,
+            PDWorkflowCreator.Create(Path.Combine(SampleRun.BinDirectory, PreviewNode.ByonicWorkflowTemplateName + ".xml"), output,
                 new Dictionary<string, string> { { "DigestLetters", "KR" }, { "RecalCoeffs", "<precursor_coeff_m00>1</precursor_coeff_m00>" } },
                 new Dictionary<string, string> { { "UnrecognizedActivationTypeReplacement", "ETD" } },
                 new Dictionary<string, string> { { "SpectrumFileNames", "/data/a.mgf" } });

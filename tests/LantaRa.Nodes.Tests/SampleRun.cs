@@ -1,0 +1,44 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using LantaRa.Nodes.Host;
+using Thermo.Magellan.BL.Processing;
+
+namespace LantaRa.Nodes.Tests
+{
+    // A node run on the example's sample, in a folder of its own that is also the current folder, as PD's is
+    public static class SampleRun
+    {
+        public static readonly string BinDirectory = AppDomain.CurrentDomain.BaseDirectory;
+
+        public static NodeHost Create(ProcessingNode node, params string[] overrides)
+        {
+            string directory = Path.Combine(Path.GetTempPath(), "LantaRa.Nodes.Tests", Path.GetRandomFileName());
+            Directory.CreateDirectory(directory);
+            Directory.SetCurrentDirectory(directory);
+            foreach (string file in Directory.GetFiles(Path.Combine(BinDirectory, "sample")))
+            {
+                File.Copy(file, Path.GetFileName(file));
+            }
+            List<KeyValuePair<string, string>> parameters = new List<KeyValuePair<string, string>>
+            {
+                new KeyValuePair<string, string>("ByonicFastaDatabase", Path.GetFullPath("sample.fasta")),
+                new KeyValuePair<string, string>("ModificationsFile", Path.GetFullPath("sample_mods.txt")),
+                new KeyValuePair<string, string>("ByonicDirectory", BinDirectory)
+            };
+            if (node is PreviewNode)
+            {
+                parameters = new List<KeyValuePair<string, string>>
+                {
+                    new KeyValuePair<string, string>("PreviewFastaDatabase", Path.GetFullPath("sample.fasta")),
+                    new KeyValuePair<string, string>("PreviewDirectory", BinDirectory)
+                };
+            }
+            foreach (string entry in overrides)
+            {
+                parameters.Add(new KeyValuePair<string, string>(entry.Substring(0, entry.IndexOf('=')), entry.Substring(entry.IndexOf('=') + 1)));
+            }
+            return new NodeHost(node, "sample.mgf", parameters);
+        }
+    }
+}
