@@ -13,6 +13,12 @@ namespace Thermo.Magellan.BL.Data
 {
     public class ProcessingServices
     {
+        // A host's services serve one result, as PD's do one .msf file
+        public ProcessingServices()
+        {
+            CustomDataService.NewResult();
+        }
+
         public WorkflowRepository WorkflowRepository { get; } = new WorkflowRepository();
         public FastaFileRepository FastaFileRepository { get; } = new FastaFileRepository();
         public PeptideHitService PeptideHitService { get; } = new PeptideHitService();
@@ -384,6 +390,15 @@ namespace Thermo.Magellan.BL.Data
 
         public CustomDataService(bool readFromScratch)
         {
+        }
+
+        internal static void NewResult()
+        {
+            lock (_fields)
+            {
+                _fields.Clear();
+                _values.Clear();
+            }
         }
 
         public IList<CustomDataField> Fields
