@@ -13,9 +13,52 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading;
 
 namespace PeptideSearchStandIn
 {
+    // What both stand-ins do alike on the console: "--version", one <Error> line and a non-zero exit on
+    // failure, and a closing status tag on success
+    public static class StandInConsole
+    {
+        public static int Run(string[] args, string buildInfo, string usage, string statusTag, Action<string> run)
+        {
+            CultureInfo.DefaultThreadCurrentCulture = CultureInfo.InvariantCulture;
+            Thread.CurrentThread.CurrentCulture = CultureInfo.InvariantCulture;
+            if (args.Contains("--version"))
+            {
+                Console.WriteLine("Build info: " + buildInfo);
+                return 0;
+            }
+            try
+            {
+                string path = args.FirstOrDefault(a => !a.StartsWith("--"));
+                Require(path != null, usage);
+                run(path);
+                Console.WriteLine("<" + statusTag + ">success</" + statusTag + ">");
+                return 0;
+            }
+            catch (Exception e)
+            {
+                Tag("Error", e.Message);
+                return 1;
+            }
+        }
+
+        public static void Require(bool condition, string message)
+        {
+            if (!condition)
+            {
+                throw new InvalidOperationException(message);
+            }
+        }
+
+        public static void Tag(string tag, object text)
+        {
+            Console.WriteLine("<" + tag + ">" + text.ToString().Replace('\r', ' ').Replace('\n', ' ') + "</" + tag + ">");
+        }
+    }
+
     public static class Mass
     {
         public const double Proton = 1.007276;

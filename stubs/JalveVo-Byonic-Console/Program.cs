@@ -12,10 +12,10 @@ using System.Data.SQLite;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using System.Xml.Linq;
 using Kajabity.Tools.Java;
 using PeptideSearchStandIn;
+using static PeptideSearchStandIn.StandInConsole;
 
 namespace JalveVoByonicConsole
 {
@@ -40,39 +40,7 @@ namespace JalveVoByonicConsole
 
         public static int Main(string[] args)
         {
-            CultureInfo.DefaultThreadCurrentCulture = CultureInfo.InvariantCulture;
-            Thread.CurrentThread.CurrentCulture = CultureInfo.InvariantCulture;
-            if (args.Contains("--version"))
-            {
-                Console.WriteLine("Build info: v2.9.0 (stand-in, b/y ion peptide search)");
-                return 0;
-            }
-            try
-            {
-                string parmsPath = args.FirstOrDefault(a => !a.StartsWith("--"));
-                Require(parmsPath != null, "Usage: JalveVo-Byonic-Console <file.byparms> [--cores=N] [--batchModeLaunch] | --version");
-                new Program().Run(parmsPath);
-                Console.WriteLine("<byonic_run_status>success</byonic_run_status>");
-                return 0;
-            }
-            catch (Exception e)
-            {
-                Tag("Error", e.Message);
-                return 1;
-            }
-        }
-
-        private static void Require(bool condition, string message)
-        {
-            if (!condition)
-            {
-                throw new InvalidOperationException(message);
-            }
-        }
-
-        private static void Tag(string tag, object text)
-        {
-            Console.WriteLine("<" + tag + ">" + text.ToString().Replace('\r', ' ').Replace('\n', ' ') + "</" + tag + ">");
+            return StandInConsole.Run(args, "v2.9.0 (stand-in, b/y ion peptide search)", "Usage: JalveVo-Byonic-Console <file.byparms> [--cores=N] [--batchModeLaunch] | --version", "byonic_run_status", path => new Program().Run(path));
         }
 
         private string Get(string key, string fallback = "")

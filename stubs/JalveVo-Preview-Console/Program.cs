@@ -19,9 +19,9 @@ using System.Linq;
 using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
-using System.Threading;
 using Kajabity.Tools.Java;
 using PeptideSearchStandIn;
+using static PeptideSearchStandIn.StandInConsole;
 using Match = PeptideSearchStandIn.Match;
 
 namespace JalveVoPreviewConsole
@@ -38,39 +38,7 @@ namespace JalveVoPreviewConsole
 
         public static int Main(string[] args)
         {
-            CultureInfo.DefaultThreadCurrentCulture = CultureInfo.InvariantCulture;
-            Thread.CurrentThread.CurrentCulture = CultureInfo.InvariantCulture;
-            if (args.Contains("--version"))
-            {
-                Console.WriteLine("Build info: v2.9.0 (stand-in, mass errors of a b/y ion peptide search)");
-                return 0;
-            }
-            try
-            {
-                string prvPath = args.FirstOrDefault(a => !a.StartsWith("--"));
-                Require(prvPath != null, "Usage: JalveVo-Preview-Console <file.prv> [--batchModeLaunch] | --version");
-                new Program().Run(prvPath);
-                Console.WriteLine("<preview_run_status>success</preview_run_status>");
-                return 0;
-            }
-            catch (Exception e)
-            {
-                Tag("Error", e.Message);
-                return 1;
-            }
-        }
-
-        private static void Require(bool condition, string message)
-        {
-            if (!condition)
-            {
-                throw new InvalidOperationException(message);
-            }
-        }
-
-        private static void Tag(string tag, object text)
-        {
-            Console.WriteLine("<" + tag + ">" + text.ToString().Replace('\r', ' ').Replace('\n', ' ') + "</" + tag + ">");
+            return StandInConsole.Run(args, "v2.9.0 (stand-in, mass errors of a b/y ion peptide search)", "Usage: JalveVo-Preview-Console <file.prv> [--batchModeLaunch] | --version", "preview_run_status", path => new Program().Run(path));
         }
 
         private static string F(double value, string format = "R")
