@@ -36,7 +36,7 @@ namespace LantaRa.Nodes.Host
             if (scores != null)
             {
                 scores.SetValue(node, GetScoreFields(node.GetType()).Select((field, i) => new { field.Name, ScoreID = i + 1 })
-                    .ToDictionary(score => score.Name, score => new ProcessingNodeScores.ProcessingNodeScoreInfo { ScoreID = score.ScoreID, FriendlyName = score.Name }));
+                    .ToDictionary(score => score.Name, score => new ProcessingNodeScores.ProcessingNodeScoreInfo { ScoreID = score.ScoreID }));
             }
             node.ProcessingServices = Services;
             node.WorkflowID = WorkflowID;

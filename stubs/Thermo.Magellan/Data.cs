@@ -84,15 +84,9 @@ namespace Thermo.Magellan.BL.Data
         public FastaFile(string virtualFileName, DateTime fileTime, long fileSize, long checksum)
         {
             VirtualFileName = virtualFileName;
-            FileTime = fileTime;
-            FileSize = fileSize;
-            Checksum = checksum;
         }
 
         public string VirtualFileName { get; private set; }
-        public DateTime FileTime { get; private set; }
-        public long FileSize { get; private set; }
-        public long Checksum { get; private set; }
         public FastaFileState FastaFileState { get; set; }
         public bool IsFromSrfImport { get; set; }
         public bool IsHidden { get; set; }
@@ -292,7 +286,6 @@ namespace Thermo.Magellan.BL.Data
         {
             Name = name;
             DeltaMass = deltaMass;
-            DeltaAverageMass = deltaAverageMass;
             Abbreviation = abbreviation;
             PositionType = positionType;
             ModificationTargets = targetAminoAcidIDs.Select(id => new ModificationTarget { AminoAcid = id }).ToList();
@@ -302,7 +295,6 @@ namespace Thermo.Magellan.BL.Data
         public string Name { get; private set; }
         public string Abbreviation { get; private set; }
         public double DeltaMass { get; private set; }
-        public double DeltaAverageMass { get; private set; }
         public int UnimodAccession { get; internal set; }
         public AminoAcidModificationPositionType PositionType { get; private set; }
         public List<ModificationTarget> ModificationTargets { get; private set; }
@@ -378,7 +370,6 @@ namespace Thermo.Magellan.BL.Data
         public int CreatingNodeNumber { get; set; }
         public CustomDataTarget Target { get; set; }
         public CustomDataType DataType { get; set; }
-        public string FormatString { get; set; }
     }
 
     // One store for the whole result, as PD's .msf is: what a node writes through
@@ -413,7 +404,7 @@ namespace Thermo.Magellan.BL.Data
                 CustomDataField field = Find(guid, creatingNodeNumber, target);
                 if (field == null)
                 {
-                    field = new CustomDataField { Guid = guid, DisplayName = displayName, CreatingNodeNumber = creatingNodeNumber, Target = target, DataType = dataType, FormatString = formatString };
+                    field = new CustomDataField { Guid = guid, DisplayName = displayName, CreatingNodeNumber = creatingNodeNumber, Target = target, DataType = dataType };
                     _fields.Add(field);
                 }
                 return field;
@@ -486,7 +477,6 @@ namespace Thermo.Magellan.BL.Data.ProcessingNodeScores
 
     public class PeptideDataForProteinScoring
     {
-        public int PeptideID { get; set; }
     }
 
     public interface IProcessingNodeScore

@@ -87,7 +87,6 @@ namespace Thermo.Magellan.BL.Processing
         public class ProcessingNodeScoreInfo
         {
             public int ScoreID { get; set; }
-            public string FriendlyName { get; set; }
         }
     }
 
