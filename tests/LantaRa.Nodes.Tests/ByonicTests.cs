@@ -18,11 +18,6 @@ namespace LantaRa.Nodes.Tests
             return assignments.Single(assignment => assignment.SpectrumID == spectrumID).PeptideHits.First();
         }
 
-        private static List<string> MessagesOf(NodeHost host)
-        {
-            return host.Messages.Select(message => message.Text).ToList();
-        }
-
         [Fact]
         public void SearchGivesTargetAndDecoyPsmsWithProteinsModificationsAndScores()
         {
@@ -51,7 +46,7 @@ namespace LantaRa.Nodes.Tests
             Assert.Contains("Position in Protein", host.Services.CustomDataService.Fields.Select(field => field.DisplayName));
             Assert.DoesNotContain("Recalibrated ΔM [ppm]", host.Services.CustomDataService.Fields.Select(field => field.DisplayName));
             Assert.Equal(new[] { "AllPeptidesAssignmentsSent", "AllPeptidesAssignmentsSent", "ProcessingFinished" }, host.Events);
-            Assert.Contains("Search successful.", MessagesOf(host));
+            Assert.Contains("Search successful.", SampleRun.MessagesOf(host));
         }
 
         [Fact]
@@ -75,7 +70,7 @@ namespace LantaRa.Nodes.Tests
             NodeHost host = SampleRun.Create(new ByonicNode(), "ByonicDirectory=" + Path.GetFullPath("no-byonic-here"));
             MagellanProcessingException e = Assert.Throws<MagellanProcessingException>(() => host.Run(NodeHost.ReadMgf("sample.mgf")));
             Assert.StartsWith("ERROR: Standalone Byonic not found.", e.Message);
-            Assert.Contains(e.Message, MessagesOf(host));
+            Assert.Contains(e.Message, SampleRun.MessagesOf(host));
         }
 
         [Fact]
@@ -86,7 +81,7 @@ namespace LantaRa.Nodes.Tests
             negativeOnly.ForEach(spectrum => spectrum.ScanEvent.Polarity = PolarityType.Negative);
             host.Run(negativeOnly);
 
-            Assert.Contains("ERROR: No spectra to search.", MessagesOf(host));
+            Assert.Contains("ERROR: No spectra to search.", SampleRun.MessagesOf(host));
             Assert.Empty(host.Assignments);
         }
 
@@ -100,9 +95,9 @@ namespace LantaRa.Nodes.Tests
             File.WriteAllText("glycans.csv", "HexNAc(2)Hex(5) % 1216.422863\n");
             host.Run(NodeHost.ReadMgf("sample.mgf"));
 
-            Assert.Contains("ERROR: proteins.txt does not appear to be a protein database. The expected file extension is .fasta or .fa", MessagesOf(host));
-            Assert.Contains("ERROR: mods.mod does not appear to be a modifications file. The expected file extension is .txt", MessagesOf(host));
-            Assert.Contains("ERROR: glycans.csv does not appear to be a glycans file. The expected file extension is .txt", MessagesOf(host));
+            Assert.Contains("ERROR: proteins.txt does not appear to be a protein database. The expected file extension is .fasta or .fa", SampleRun.MessagesOf(host));
+            Assert.Contains("ERROR: mods.mod does not appear to be a modifications file. The expected file extension is .txt", SampleRun.MessagesOf(host));
+            Assert.Contains("ERROR: glycans.csv does not appear to be a glycans file. The expected file extension is .txt", SampleRun.MessagesOf(host));
 
             Hashtable byparms = new Hashtable();
             using (FileStream stream = File.OpenRead(Path.Combine("sample.by[2]", "sample.byparms")))

@@ -16,11 +16,6 @@ namespace LantaRa.Nodes.Tests
         private const string Coefficients = "<MSMS_data_file>sample.mgf</MSMS_data_file><precursor_coeff_m00>0.001</precursor_coeff_m00><precursor_coeff_m11>-3E-06</precursor_coeff_m11>"
             + "<precursor_coeff_m22>1E-09</precursor_coeff_m22><fragment_coeff_m00>0</fragment_coeff_m00><fragment_coeff_m11>-5E-06</fragment_coeff_m11><fragment_coeff_m22>0</fragment_coeff_m22>";
 
-        private static List<string> MessagesOf(NodeHost host)
-        {
-            return host.Messages.Select(message => message.Text).ToList();
-        }
-
         private static double Recalibrate(double mz, double m00, double m11, double m22)
         {
             return mz + m00 + m11 * mz + m22 * mz * mz;
@@ -51,7 +46,7 @@ namespace LantaRa.Nodes.Tests
             Assert.Equal(8, NodeHost.ReadMgf("sample.recal.mgf").Count);
             Assert.True(File.Exists("sample_summary.html.lnk"));
             Assert.True(File.Exists("sample_detail.html.lnk"));
-            Assert.Contains("***** Suggested Byonic search at: " + Path.GetFullPath(SuggestedWorkflow) + " *****", MessagesOf(preview));
+            Assert.Contains("***** Suggested Byonic search at: " + Path.GetFullPath(SuggestedWorkflow) + " *****", SampleRun.MessagesOf(preview));
             Dictionary<string, string> suggested = NodeHost.ReadByonicNodeParameters(SuggestedWorkflow).ToDictionary(entry => entry.Key, entry => entry.Value);
             Assert.Equal(Path.GetFullPath("sample.fasta"), suggested["ByonicFastaDatabase"]);
             Assert.Equal("RK", suggested["DigestLetters"]);
@@ -117,7 +112,7 @@ namespace LantaRa.Nodes.Tests
             MassSpectrumCollection spectra = NodeHost.ReadMgf("sample.mgf");
             host.Run(NodeHost.ReadMgf("sample.mgf"));
 
-            Assert.Contains("WARNING: No recalibration parameters available for these input spectra file(s). Recalibration turned OFF.", MessagesOf(host));
+            Assert.Contains("WARNING: No recalibration parameters available for these input spectra file(s). Recalibration turned OFF.", SampleRun.MessagesOf(host));
             List<double[]> written = ReadByspec();
             Assert.Equal(spectra[0].Precursor.MonoisotopicPeakCentroids[0].Position, written[0][0], 9);
             Assert.Equal(spectra[0].PeakCentroids[0].Position, written[0][1], 9);
@@ -145,7 +140,7 @@ namespace LantaRa.Nodes.Tests
             NodeHost host = SampleRun.Create(new PreviewNode());
             host.Run(NodeHost.ReadMgf("sample.mgf"));
 
-            Assert.Contains(MessagesOf(host), message => message.StartsWith("ERROR: Could not find JALVEVO-Byonic Template.xml. Suggested .xml workflow for Byonic search was not generated."));
+            Assert.Contains(SampleRun.MessagesOf(host), message => message.StartsWith("ERROR: Could not find JALVEVO-Byonic Template.xml. Suggested .xml workflow for Byonic search was not generated."));
             Assert.False(File.Exists(SuggestedWorkflow));
             Assert.True(File.Exists("sample.recal.mgf"));
         }

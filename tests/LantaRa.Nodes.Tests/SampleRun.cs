@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using LantaRa.Nodes.Host;
 using Thermo.Magellan.BL.Processing;
 
@@ -20,25 +21,28 @@ namespace LantaRa.Nodes.Tests
             {
                 File.Copy(file, Path.GetFileName(file));
             }
-            List<KeyValuePair<string, string>> parameters = new List<KeyValuePair<string, string>>
-            {
-                new KeyValuePair<string, string>("ByonicFastaDatabase", Path.GetFullPath("sample.fasta")),
-                new KeyValuePair<string, string>("ModificationsFile", Path.GetFullPath("sample_mods.txt")),
-                new KeyValuePair<string, string>("ByonicDirectory", BinDirectory)
-            };
-            if (node is PreviewNode)
-            {
-                parameters = new List<KeyValuePair<string, string>>
+            List<KeyValuePair<string, string>> parameters = node is PreviewNode
+                ? new List<KeyValuePair<string, string>>
                 {
                     new KeyValuePair<string, string>("PreviewFastaDatabase", Path.GetFullPath("sample.fasta")),
                     new KeyValuePair<string, string>("PreviewDirectory", BinDirectory)
+                }
+                : new List<KeyValuePair<string, string>>
+                {
+                    new KeyValuePair<string, string>("ByonicFastaDatabase", Path.GetFullPath("sample.fasta")),
+                    new KeyValuePair<string, string>("ModificationsFile", Path.GetFullPath("sample_mods.txt")),
+                    new KeyValuePair<string, string>("ByonicDirectory", BinDirectory)
                 };
-            }
             foreach (string entry in overrides)
             {
                 parameters.Add(new KeyValuePair<string, string>(entry.Substring(0, entry.IndexOf('=')), entry.Substring(entry.IndexOf('=') + 1)));
             }
             return new NodeHost(node, "sample.mgf", parameters);
+        }
+
+        public static List<string> MessagesOf(NodeHost host)
+        {
+            return host.Messages.Select(message => message.Text).ToList();
         }
     }
 }
