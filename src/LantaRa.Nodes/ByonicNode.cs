@@ -60,7 +60,7 @@ namespace LantaRa.Nodes
         private static readonly Guid GuidNumCumulativeDecoysProteinCustomDataField = new Guid("1ACD9DD6-9849-485E-BAD5-8DE3C4367CAC");
         private static readonly Guid GuidProteinFDRCustomDataField = new Guid("3A1AB6FF-7EE0-4B57-8B9E-175FDF1E13F9");
         private static readonly Guid GuidProteinConfidenceColorCustomDataField = new Guid("4061D876-503B-4A29-939D-9F20FAAECDFE");
-        private static FastaFile _foundProteinFastaFile = null;
+        private FastaFile _foundProteinFastaFile = null;
         #endregion
         #region Public properties
 
@@ -628,7 +628,7 @@ namespace LantaRa.Nodes
                     if (spectrum.Precursor != null && spectrum.Precursor.MonoisotopicPeakCentroids != null && spectrum.Precursor.MonoisotopicPeakCentroids.Count >= 1)
                     {
                         spectrum.Precursor.MonoisotopicPeakCentroids[0].Position = _recalibration.RecalibratePrecursorMZ(spectrum.Precursor.MonoisotopicPeakCentroids[0].Position);
-                        spectrum.Precursor.SinglyChargedMass = new MassValue(spectrum.Precursor.MeasuredMonoisotopicPeakCentroids[0].Position * spectrum.Precursor.Charge - (spectrum.Precursor.Charge - 1) * 1.00727663);
+                        spectrum.Precursor.SinglyChargedMass = new MassValue(spectrum.Precursor.MonoisotopicPeakCentroids[0].Position * spectrum.Precursor.Charge - (spectrum.Precursor.Charge - 1) * 1.00727663);
                     }
                     
                     // Recalibrate fragments
@@ -1221,7 +1221,7 @@ namespace LantaRa.Nodes
             if (_spectraCount == 0)
             {
                 SendAndLogErrorMessage("ERROR: No spectra to search.");
-                return;
+                throw new MagellanProcessingException("ERROR: No spectra to search.");
             }
 
             if (_sqLiteConnectionByspec != null)

@@ -84,7 +84,7 @@ namespace LantaRa.Nodes
 		public ProcessingNodeScoreInitValues[] InitParameters {
 			get {
 				ProcessingNodeScoreInitValues[] retVal = new ProcessingNodeScoreInitValues[3];
-				retVal[(int) ProcessingNodeScoreInitValues.CreatorNodeNumber] = (ProcessingNodeScoreInitValues) 3;
+				retVal[(int) ProcessingNodeScoreInitValues.CreatorNodeNumber] = ProcessingNodeScoreInitValues.CreatorNodeNumber;
 				retVal[(int) ProcessingNodeScoreInitValues.AnalysisID] = ProcessingNodeScoreInitValues.AnalysisID;
 
 				return retVal;

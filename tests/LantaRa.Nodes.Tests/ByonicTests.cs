@@ -74,15 +74,15 @@ namespace LantaRa.Nodes.Tests
         }
 
         [Fact]
-        public void NoSpectraIsReported()
+        public void NoSpectraThrows()
         {
             NodeHost host = SampleRun.Create(new ByonicNode());
             MassSpectrumCollection negativeOnly = NodeHost.ReadMgf("sample.mgf");
             negativeOnly.ForEach(spectrum => spectrum.ScanEvent.Polarity = PolarityType.Negative);
-            host.Run(negativeOnly);
+            MagellanProcessingException e = Assert.Throws<MagellanProcessingException>(() => host.Run(negativeOnly));
 
-            Assert.Contains("ERROR: No spectra to search.", SampleRun.MessagesOf(host));
-            Assert.Empty(host.Assignments);
+            Assert.Equal("ERROR: No spectra to search.", e.Message);
+            Assert.Contains(e.Message, SampleRun.MessagesOf(host));
         }
 
         [Fact]

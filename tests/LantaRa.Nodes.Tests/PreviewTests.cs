@@ -97,11 +97,14 @@ namespace LantaRa.Nodes.Tests
             Assert.DoesNotContain("Recalibrated ΔM [ppm]", host.Services.CustomDataService.Fields.Select(field => field.DisplayName));
 
             host = SampleRun.Create(new ByonicNode(), "DoNotEdit=" + PreviewNode.RecalibrationRestrictedToLabel + "sample.mgf", "RecalCoeffs=" + Coefficients, "RecalOption=Fragment & Precursor");
-            host.Run(NodeHost.ReadMgf("sample.mgf"));
+            MassSpectrumCollection sent = NodeHost.ReadMgf("sample.mgf");
+            host.Run(sent);
 
             written = ReadByspec();
             double mz = spectra[0].Precursor.MonoisotopicPeakCentroids[0].Position;
             Assert.Equal(Recalibrate(mz, 0.001, -3e-6, 1e-9), written[0][0], 9);
+            int charge = sent[0].Precursor.Charge;
+            Assert.Equal(written[0][0] * charge - (charge - 1) * 1.00727663, sent[0].Precursor.SinglyChargedMass.Mass, 9);
             Assert.Equal(Recalibrate(spectra[0].PeakCentroids[0].Position, 0, -5e-6, 0), written[0][1], 9);
         }
 

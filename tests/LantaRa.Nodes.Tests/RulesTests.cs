@@ -1,5 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -103,6 +104,18 @@ namespace LantaRa.Nodes.Tests
 
             Assert.Equal("42", StringUtils.StripTagFromBeginningAndEnd("  <OverallProgressPercent>42</OverallProgressPercent> ", "OverallProgressPercent"));
             Assert.Null(StringUtils.StripTagFromBeginningAndEnd("<Warning>x</Warning>", "Error"));
+
+            // Byonic writes mass shift lists with '.' decimals, also where PD runs in a ',' culture
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Assert.Equal(new List<double> { 15.994915, -1.5 }, StringUtils.ParseListOfDoubles("15.994915,-1.5", ','));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
 
         [Fact]

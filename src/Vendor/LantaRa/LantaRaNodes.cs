@@ -430,7 +430,7 @@ namespace LantaRa.Nodes
             foreach (string s in str.Split(separator))
             {
                 double val;
-                Double.TryParse(s, out val);
+                Double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out val);
                 list.Add(val);
             }
             return list;
