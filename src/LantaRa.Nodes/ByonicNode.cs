@@ -25,7 +25,7 @@ namespace LantaRa.Nodes
     [LegalInformation(LegalNotice = "Copyright © 2011-2017 LantaRa Inc.\r\nJALVEVO-Byonic node version 1.0.122", LicenseType = StandardLicenseTypes.WebLicense, LicenseText = "Please see the end user software license agreement at http://www.lantara.com/products/license-byonic-preview/")]
     public class ByonicNode : ProcessingNode, ISpectrumSink, IDisplayInfo, IPeptideAssignmentsSource, IPeptideIdentifier, IResultValidationSource
     {
-        #region Private Private Variables
+        #region Private Variables
 
         private ArrayList _observerList = new ArrayList();
         private const string DecoyProteinFlag = "decoy";
@@ -377,15 +377,15 @@ namespace LantaRa.Nodes
 
         public int GetNumCores()
         {
-            int N = Environment.ProcessorCount;
+            int processorCount = Environment.ProcessorCount;
             switch (MiscUtils.ConvertToInt(MulticoreOptions))
             {
                 case 0:
                     return 1;
                 case 1:
-                    return Math.Max(1, N - 2);
+                    return Math.Max(1, processorCount - 2);
                 case 2:
-                    return Math.Max(1, N);
+                    return Math.Max(1, processorCount);
                 case 3:
                     return NumberOfCoresToUseCustom.Value;
                 default:
@@ -787,7 +787,7 @@ namespace LantaRa.Nodes
         private IList<string> GetPreviewSpectraFileNames()
         {
             string previewMessage = DoNotEdit.Value.ToString(CultureInfo.InvariantCulture);
-            const string previewPrefix = "Recalibration available only for: ";
+            const string previewPrefix = PreviewNode.RecalibrationRestrictedToLabel;
             if (!previewMessage.StartsWith(previewPrefix))
                 return null;
             return previewMessage.Substring(previewPrefix.Length).Split(';').Select(Path.GetFileName).ToList();
@@ -983,7 +983,7 @@ namespace LantaRa.Nodes
                         if (versionWithVLetter.StartsWith("v"))
                             versionWithVLetter = versionWithVLetter.Substring(1);
 
-                        System.Version version;
+                        Version version;
                         if (Version.TryParse(versionWithVLetter, out version))
                         {
                             // We could check more carefully, but all we really need to do here is
@@ -1430,27 +1430,27 @@ namespace LantaRa.Nodes
             DateTime now = DateTime.Now;
             string virtualFileName = GetWorkingDirectory() + "_" + Guid.NewGuid();
             CRC64 crc = new CRC64();
-            long timeSpecifyingFile = (long)crc.Calculate(virtualFileName);
+            long virtualFileNameChecksum = (long)crc.Calculate(virtualFileName);
 
             // Invariant of the code is that only one instance of a virtual fasta file with given name exists in DB at a time.
-            FastaFile installationFastaFile = ProcessingServices.FastaFileRepository.GetFastaFileByVirtualFileName(virtualFileName);
-            if (installationFastaFile == null || !installationFastaFile.IsInDatabase)
+            FastaFile foundProteinsFastaFile = ProcessingServices.FastaFileRepository.GetFastaFileByVirtualFileName(virtualFileName);
+            if (foundProteinsFastaFile == null || !foundProteinsFastaFile.IsInDatabase)
             {
-                installationFastaFile = new FastaFile(virtualFileName, now, 0, timeSpecifyingFile);
-                installationFastaFile.FastaFileState = FastaFileState.Imported;
-                installationFastaFile.IsFromSrfImport = true;
-                installationFastaFile.IsHidden = true;
-                installationFastaFile = ProcessingServices.FastaFileRepository.SaveFastaFile(installationFastaFile);
+                foundProteinsFastaFile = new FastaFile(virtualFileName, now, 0, virtualFileNameChecksum);
+                foundProteinsFastaFile.FastaFileState = FastaFileState.Imported;
+                foundProteinsFastaFile.IsFromSrfImport = true;
+                foundProteinsFastaFile.IsHidden = true;
+                foundProteinsFastaFile = ProcessingServices.FastaFileRepository.SaveFastaFile(foundProteinsFastaFile);
             }
 
-            FastaDatabase.Value = installationFastaFile;
+            FastaDatabase.Value = foundProteinsFastaFile;
 
             Dictionary<string, ProcessingNodeParameter> configUpdateDictionary = new Dictionary<string, ProcessingNodeParameter> {
 				{ "FastaDatabase", FastaDatabase },
 			};
 
             ProcessingServices.WorkflowRepository.UpdateProcessingNodeParameters(WorkflowID, ProcessingNodeNumber, ProcessingNodeID, configUpdateDictionary, true);
-            return installationFastaFile;
+            return foundProteinsFastaFile;
         }
 
         private static bool IsDecoyProtein(string proteinFlags)
@@ -1475,12 +1475,12 @@ namespace LantaRa.Nodes
         // Returns the first PSM of every query whose matches are all decoys
         private static List<int> GetDecoyPSMIDs(SQLiteConnection sqLiteConnectionToByonicResults)
         {
-            List<int> nonChimeraPSMIDs = new List<int>();
+            List<int> decoyPSMIDs = new List<int>();
             
             // Let's set this equal to an impossible value now
             int previousPSMQueryID = -1;
             int firstPeptideInQueryID = -1;
-            bool firstTwoChimeraComponentsAreDecoys = true;
+            bool queryHasOnlyDecoys = true;
 
             SQLiteDataReader reader = new SQLiteCommand(@"SELECT CAST(Id AS INT), CAST(QueriesId AS INT), CAST(IsDecoy AS INT) FROM PQMs", sqLiteConnectionToByonicResults).ExecuteReader();
             while (reader.Read())
@@ -1495,28 +1495,28 @@ namespace LantaRa.Nodes
                     if (pqmIsDecoy == 0)
                     {
                         // A target match in the same query, so this query is not decoy-only
-                        firstTwoChimeraComponentsAreDecoys = false;
+                        queryHasOnlyDecoys = false;
                     }
                 }
                 else
                 {
                     // A new query starts; keep the previous one if it held only decoys
-                    if (firstTwoChimeraComponentsAreDecoys && firstPeptideInQueryID >= 0)
+                    if (queryHasOnlyDecoys && firstPeptideInQueryID >= 0)
                     {
-                        nonChimeraPSMIDs.Add(firstPeptideInQueryID);
+                        decoyPSMIDs.Add(firstPeptideInQueryID);
                     }
                     previousPSMQueryID = pqmQueryID;
                     firstPeptideInQueryID = pqmID;
-                    firstTwoChimeraComponentsAreDecoys = pqmIsDecoy == 1;
+                    queryHasOnlyDecoys = pqmIsDecoy == 1;
                 }
             }
-            if (firstTwoChimeraComponentsAreDecoys && firstPeptideInQueryID >= 0)
+            if (queryHasOnlyDecoys && firstPeptideInQueryID >= 0)
             {
                 // The last query
-                nonChimeraPSMIDs.Add(firstPeptideInQueryID);
+                decoyPSMIDs.Add(firstPeptideInQueryID);
             }
 
-            return nonChimeraPSMIDs;
+            return decoyPSMIDs;
         }
 
         private static List<int> GetDecoyProteinIDs(SQLiteConnection sqLiteConnectionToByonicResults, List<int> decoyPSMIds)
@@ -1811,9 +1811,9 @@ namespace LantaRa.Nodes
         private AAModification GetMod(string name, AminoAcidModificationPositionType positionType, double monoDeltaMass, int unimodAccession, char residue, bool isOnFirstResidue, bool isOnLastResidue)
         {
             // Level 0: the same short name, and either a close mass or the same unimod accession
-            List<AAModification> modsWithClosesUnimodID = ProcessingServices.AAModificationRepository.GetAllModifications().Where(mod => mod.Abbreviation.Trim() == name.Trim() && (Math.Abs(mod.DeltaMass - monoDeltaMass) < 0.5 || mod.UnimodAccession == unimodAccession)).ToList();
+            List<AAModification> candidateMods = ProcessingServices.AAModificationRepository.GetAllModifications().Where(mod => mod.Abbreviation.Trim() == name.Trim() && (Math.Abs(mod.DeltaMass - monoDeltaMass) < 0.5 || mod.UnimodAccession == unimodAccession)).ToList();
             
-            foreach (AAModification mod in modsWithClosesUnimodID)
+            foreach (AAModification mod in candidateMods)
             {
                 if (mod.PositionType != positionType)
                 {
@@ -1837,7 +1837,7 @@ namespace LantaRa.Nodes
             // Level 1 mod selection, searching for mods on the first residue that were ALREADY USED
             if (isOnFirstResidue)
             {
-                foreach (AAModification mod in modsWithClosesUnimodID)
+                foreach (AAModification mod in candidateMods)
                 {
                     if (mod.PositionType != AminoAcidModificationPositionType.PeptideNTerminus && mod.PositionType != AminoAcidModificationPositionType.AnyNTerminus)
                     {
@@ -1856,7 +1856,7 @@ namespace LantaRa.Nodes
             // Level 2 mod selection, searching for mods on the last residue that were ALREADY USED
             if (isOnLastResidue)
             {
-                foreach (AAModification mod in modsWithClosesUnimodID)
+                foreach (AAModification mod in candidateMods)
                 {
                     if (mod.PositionType != AminoAcidModificationPositionType.PeptideCTerminus && mod.PositionType != AminoAcidModificationPositionType.AnyCTerminus)
                     {
@@ -1882,94 +1882,94 @@ namespace LantaRa.Nodes
 
         private void WritePSMsToPD(Dictionary<int, List<PeptideHit>> psmsByByonicSpectrumID, bool decoy = false)
         {
-            var targetAssignments = new PeptideAssignmentsCollection();
+            var assignments = new PeptideAssignmentsCollection();
             foreach (var entry in psmsByByonicSpectrumID)
             {
                 int byonicSpectrumId = entry.Key;
                 var psms = entry.Value;
 
                 var assignment = new PeptideAssignments(_byonicSpectrumIDToProteomeDiscovererSpectrumID[byonicSpectrumId], psms.Count, psms);
-                targetAssignments.Add(assignment);
+                assignments.Add(assignment);
             }
 
             if (!decoy)
             {
-                SendPeptideAssignments(targetAssignments);
+                SendPeptideAssignments(assignments);
             }
             else
             {
-                SendDecoyPeptideAssignments(targetAssignments);
+                SendDecoyPeptideAssignments(assignments);
             }
         }
 
         private void WriteProteinScoresToPD(ByonicProteins byonicProteins, bool decoy = false)
         {
             // Log probabilities
-            var targetPdLogProbsByByonicProteinID = new Dictionary<int, double>();
+            var logProbsByPDProteinID = new Dictionary<int, double>();
             foreach (KeyValuePair<int, double> entry in byonicProteins.LogProbsByByonicProteinID)
             {
                 int byonicProteinID = entry.Key;
                 int pdProteinID = byonicProteins.PDProteinIDsByByonicProteinID[byonicProteinID];
                 double pdLogProb = entry.Value;
-                if (!targetPdLogProbsByByonicProteinID.ContainsKey(pdProteinID))
+                if (!logProbsByPDProteinID.ContainsKey(pdProteinID))
                 {
-                    targetPdLogProbsByByonicProteinID.Add(pdProteinID, pdLogProb);
+                    logProbsByPDProteinID.Add(pdProteinID, pdLogProb);
                 }
             }
 
             CustomDataField cdfLogProb = ProcessingServices.CustomDataService.GetOrCreateCustomDataField(WorkflowID, GuidProteinLogProbCustomDataField, "|Log prob|", ProcessingNodeNumber, ProcessingNodeNumber, CustomDataTarget.Proteins, CustomDataType.Real, CustomDataAccessMode.ReadWrite, DataVisibility.Changeable, GroupVisibility.AllButFactorGrouping, null, PlotType.NotPlotable);
-            ProcessingServices.CustomDataService.WriteDouble(cdfLogProb, targetPdLogProbsByByonicProteinID);
+            ProcessingServices.CustomDataService.WriteDouble(cdfLogProb, logProbsByPDProteinID);
 
             // Decoy sums
-            var targetPdDecoySumsByByonicProteinID = new Dictionary<int, int>();
+            var decoySumsByPDProteinID = new Dictionary<int, int>();
             foreach (KeyValuePair<int, int> entry in byonicProteins.SumDecoysByByonicProteinID)
             {
                 int byonicProteinID = entry.Key;
                 int pdProteinID = byonicProteins.PDProteinIDsByByonicProteinID[byonicProteinID];
                 int pdSumDecoy = entry.Value;
-                if (!targetPdDecoySumsByByonicProteinID.ContainsKey(pdProteinID))
+                if (!decoySumsByPDProteinID.ContainsKey(pdProteinID))
                 {
-                    targetPdDecoySumsByByonicProteinID.Add(pdProteinID, pdSumDecoy);
+                    decoySumsByPDProteinID.Add(pdProteinID, pdSumDecoy);
                 }
             }
 
             // Creating and writing the cd field here:
             CustomDataField cdfNumCumulativeDecoyPSMs = ProcessingServices.CustomDataService.GetOrCreateCustomDataField(WorkflowID, GuidNumCumulativeDecoysProteinCustomDataField, "# Cumulative Decoys", ProcessingNodeNumber, ProcessingNodeNumber, CustomDataTarget.Proteins, CustomDataType.Integer, CustomDataAccessMode.ReadWrite, DataVisibility.Changeable, GroupVisibility.AllButFactorGrouping, null, PlotType.NotPlotable);
-            ProcessingServices.CustomDataService.WriteInt32(cdfNumCumulativeDecoyPSMs, targetPdDecoySumsByByonicProteinID);
+            ProcessingServices.CustomDataService.WriteInt32(cdfNumCumulativeDecoyPSMs, decoySumsByPDProteinID);
 
             // Show the FDR as significance column
-            var targetPdFDRsByByonicProteinID = new Dictionary<int, double>();
+            var fdrsByPDProteinID = new Dictionary<int, double>();
             foreach (KeyValuePair<int, double> entry in byonicProteins.FDRByByonicProteinID)
             {
                 int byonicProteinID = entry.Key;
                 int pdProteinID = byonicProteins.PDProteinIDsByByonicProteinID[byonicProteinID];
                 double pdFDR = entry.Value;
-                if (!targetPdFDRsByByonicProteinID.ContainsKey(pdProteinID))
+                if (!fdrsByPDProteinID.ContainsKey(pdProteinID))
                 {
-                    targetPdFDRsByByonicProteinID.Add(pdProteinID, pdFDR);
+                    fdrsByPDProteinID.Add(pdProteinID, pdFDR);
                 }
             }
 
             CustomDataField cdfProteinFDR = ProcessingServices.CustomDataService.GetOrCreateCustomDataField(WorkflowID, GuidProteinFDRCustomDataField, "FDR", ProcessingNodeNumber, ProcessingNodeNumber, CustomDataTarget.Proteins, CustomDataType.Real, CustomDataAccessMode.ReadWrite, DataVisibility.Changeable, GroupVisibility.AllButFactorGrouping, null, PlotType.NotPlotable, "##0.#%", 1.0);
-            ProcessingServices.CustomDataService.WriteDouble(cdfProteinFDR, targetPdFDRsByByonicProteinID);
+            ProcessingServices.CustomDataService.WriteDouble(cdfProteinFDR, fdrsByPDProteinID);
 
             // Create the results color field
-            var targetPdColorsByByonicProteinID = new Dictionary<int, string>();
+            var colorsByPDProteinID = new Dictionary<int, string>();
             foreach (var entry in byonicProteins.SumDecoysByByonicProteinID)
             {
 	            int byonicProteinId = entry.Key;
 	            int pdProteinID = byonicProteins.PDProteinIDsByByonicProteinID[byonicProteinId];
 	            int pdSumDecoy = entry.Value;
 	            double pdFDR = byonicProteins.FDRByByonicProteinID[byonicProteinId];
-	            if (!targetPdColorsByByonicProteinID.ContainsKey(pdProteinID))
+	            if (!colorsByPDProteinID.ContainsKey(pdProteinID))
 	            {
 		            // Colored row display
-		            targetPdColorsByByonicProteinID.Add(pdProteinID, GetColor(GetConfidence(pdSumDecoy, pdFDR)));
+		            colorsByPDProteinID.Add(pdProteinID, GetColor(GetConfidence(pdSumDecoy, pdFDR)));
 	            }
             }
 
             CustomDataField cdfConfidenceColor = ProcessingServices.CustomDataService.GetOrCreateCustomDataField(WorkflowID, GuidProteinConfidenceColorCustomDataField, "Confidence", ProcessingNodeNumber, ProcessingNodeNumber, CustomDataTarget.Proteins, CustomDataType.String, CustomDataAccessMode.ReadWrite, DataVisibility.Changeable, GroupVisibility.AllButFactorGrouping, null, PlotType.NotPlotable);
-            ProcessingServices.CustomDataService.WriteString(cdfConfidenceColor, targetPdColorsByByonicProteinID);
+            ProcessingServices.CustomDataService.WriteString(cdfConfidenceColor, colorsByPDProteinID);
         }
 
         private void WriteGlycanCompositionsToPD(Dictionary<int, string> glycanCompositionsByPDpsmID, bool isDecoy = false)

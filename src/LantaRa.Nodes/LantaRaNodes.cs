@@ -420,7 +420,7 @@ namespace LantaRa.Nodes
         {
             String str = "";
             if (d > 0) { str += '+'; }
-            str += d.ToString(System.Globalization.CultureInfo.InvariantCulture);
+            str += d.ToString(CultureInfo.InvariantCulture);
             return str;
         }
 

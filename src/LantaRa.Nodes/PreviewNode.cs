@@ -648,7 +648,7 @@ namespace LantaRa.Nodes
 
         private IList<string> GetSpectraFileNames()
         {
-            return ((WorkflowBase) ProcessingServices.WorkflowRepository.GetWorkflow()).GetSpectrumContainerFiles().Select(file => file.FullPhysicalFileName).Select(Path.GetFileName).ToList();
+            return ProcessingServices.WorkflowRepository.GetWorkflow().GetSpectrumContainerFiles().Select(file => file.FullPhysicalFileName).Select(Path.GetFileName).ToList();
         }
 
         /// <summary>
@@ -669,7 +669,7 @@ namespace LantaRa.Nodes
             var paramsOverwrite = new Dictionary<string, string>();
 
             var semicolonSeparatedList = "";
-            var originalFileContainer = ((WorkflowBase) ProcessingServices.WorkflowRepository.GetWorkflow()).GetSpectrumContainerFiles();
+            var originalFileContainer = ProcessingServices.WorkflowRepository.GetWorkflow().GetSpectrumContainerFiles();
             for (var i = 0; i < originalFileContainer.Count; i++)
             {
                 if (i > 0)
