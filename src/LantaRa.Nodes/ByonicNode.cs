@@ -609,6 +609,7 @@ namespace LantaRa.Nodes
                     fileCommand.Parameters.Add("@FileId", DbType.Int32).Value = file.ID;
                     fileCommand.Parameters.Add("@Filename", DbType.String).Value = file.FullPhysicalFileName;
                     fileCommand.ExecuteNonQuery();
+                    fileCommand.Dispose();
                 }
             }
 
@@ -646,10 +647,10 @@ namespace LantaRa.Nodes
             foreach (MassSpectrum spectrum in spectraSentPositivePolarity)
             {
                 _spectraCount++;
-                _byonicSpectrumIDToProteomeDiscovererSpectrumID.Add(_spectraCount, spectrum.Header.SpectrumID);
                 
                 if (spectrum.Header == null || spectrum.ScanEvent == null)
                     continue;
+                _byonicSpectrumIDToProteomeDiscovererSpectrumID.Add(_spectraCount, spectrum.Header.SpectrumID);
                 if (GetMSOrderAsInt(spectrum.ScanEvent.MSOrder) == 1 && MiscUtils.ConvertToInt(PrecursorAssignments) == 0)
                     continue;
 
@@ -680,6 +681,7 @@ namespace LantaRa.Nodes
                 commandInsertPeaks.Parameters.Add("@PeaksMz", DbType.Binary, peaksMzArray.Length * 8).Value = MiscUtils.GetByteArray(peaksMzArray);
                 commandInsertPeaks.Parameters.Add("@PeaksIntensity", DbType.Binary, peaksIntensityArray.Length * 4).Value = MiscUtils.GetByteArray(peaksIntensityArray);
                 commandInsertPeaks.ExecuteNonQuery();
+                commandInsertPeaks.Dispose();
                 
                 string commandText = @"INSERT into Spectra(Id,FilesId,MSLevel,ObservedMz,IsolationWindowLowerOffset,IsolationWindowUpperOffset,RetentionTime,ScanNumber,NativeId,ChargeList,PeaksId,PrecursorIntensity,FragmentationType,ParentScanNumber,ParentNativeId,Comment,MetaText) values(@Id,@FilesId,@MSLevel,@ObservedMz,@IsolationWindowLowerOffset,@IsolationWindowUpperOffset,@RetentionTime,@ScanNumber,@NativeId,@ChargeList,@PeaksId,@PrecursorIntensity,@FragmentationType,@ParentScanNumber,@ParentNativeId,@Comment,@MetaText)";
                 SQLiteCommand commandSpectra = new SQLiteCommand(commandText, _sqLiteConnectionByspec);
@@ -764,6 +766,7 @@ namespace LantaRa.Nodes
                 // Retention time arrives in PD node as minutes. Byonic expects seconds. Convert here.
                 commandSpectra.Parameters.Add("@MetaText", DbType.String).Value = "<RetentionTimeUnit>seconds</RetentionTimeUnit>";
                 commandSpectra.ExecuteNonQuery();
+                commandSpectra.Dispose();
             }
             MiscUtils.ExecuteSQLiteNonQuery(_sqLiteConnectionByspec, "END TRANSACTION");
         }
@@ -1387,28 +1390,31 @@ namespace LantaRa.Nodes
             // SQL Query
             List<int> byonicProteinIDs = new List<int>();
             List<FastaEntryAssignmentBase> fastaEntriesAssignments = new List<FastaEntryAssignmentBase>();
-            SQLiteDataReader reader = new SQLiteCommand(sqlQueryString, sqLiteConnectionToByonicResults).ExecuteReader();
-            while (reader.Read())
+            using (SQLiteCommand command = new SQLiteCommand(sqlQueryString, sqLiteConnectionToByonicResults))
+            using (SQLiteDataReader reader = command.ExecuteReader())
             {
-                int byonicProteinID = reader.GetInt32(0);
-                string byonicProteinName = reader.GetString(1);
-                string byonicProteinSequence = !reader.IsDBNull(2) ? reader.GetString(2) : "AAAAA";
-                string byonicProteinFlags = reader.GetString(3);
-                double byonicLogProb = !reader.IsDBNull(4) ? reader.GetDouble(4) : 0.0;
-                int byonicSumDecoys = !reader.IsDBNull(5) ? reader.GetInt32(5) : 0;
-                double byonicFDR = !reader.IsDBNull(6) ? reader.GetDouble(6) : 0.0;
-                if (!byonicProteins.LogProbsByByonicProteinID.ContainsKey(byonicProteinID))
+                while (reader.Read())
                 {
-                    byonicProteinIDs.Add(byonicProteinID);
-                    fastaEntriesAssignments.Add(new FastaEntryAssignmentBase
+                    int byonicProteinID = reader.GetInt32(0);
+                    string byonicProteinName = reader.GetString(1);
+                    string byonicProteinSequence = !reader.IsDBNull(2) ? reader.GetString(2) : "AAAAA";
+                    string byonicProteinFlags = reader.GetString(3);
+                    double byonicLogProb = !reader.IsDBNull(4) ? reader.GetDouble(4) : 0.0;
+                    int byonicSumDecoys = !reader.IsDBNull(5) ? reader.GetInt32(5) : 0;
+                    double byonicFDR = !reader.IsDBNull(6) ? reader.GetDouble(6) : 0.0;
+                    if (!byonicProteins.LogProbsByByonicProteinID.ContainsKey(byonicProteinID))
                     {
-                        FastaFileEntry = new FastaFileEntry(FastaUtils.AdjustFastaDescriptionLine(byonicProteinName), byonicProteinSequence)
-                    });
+                        byonicProteinIDs.Add(byonicProteinID);
+                        fastaEntriesAssignments.Add(new FastaEntryAssignmentBase
+                        {
+                            FastaFileEntry = new FastaFileEntry(FastaUtils.AdjustFastaDescriptionLine(byonicProteinName), byonicProteinSequence)
+                        });
 
-                    byonicProteins.LogProbsByByonicProteinID.Add(byonicProteinID, byonicLogProb);
-                    byonicProteins.IsDecoyByByonicProteinID.Add(byonicProteinID, IsDecoyProtein(byonicProteinFlags));
-                    byonicProteins.SumDecoysByByonicProteinID.Add(byonicProteinID, byonicSumDecoys);
-                    byonicProteins.FDRByByonicProteinID.Add(byonicProteinID, byonicFDR);
+                        byonicProteins.LogProbsByByonicProteinID.Add(byonicProteinID, byonicLogProb);
+                        byonicProteins.IsDecoyByByonicProteinID.Add(byonicProteinID, IsDecoyProtein(byonicProteinFlags));
+                        byonicProteins.SumDecoysByByonicProteinID.Add(byonicProteinID, byonicSumDecoys);
+                        byonicProteins.FDRByByonicProteinID.Add(byonicProteinID, byonicFDR);
+                    }
                 }
             }
 
@@ -1482,32 +1488,35 @@ namespace LantaRa.Nodes
             int firstPeptideInQueryID = -1;
             bool queryHasOnlyDecoys = true;
 
-            SQLiteDataReader reader = new SQLiteCommand(@"SELECT CAST(Id AS INT), CAST(QueriesId AS INT), CAST(IsDecoy AS INT) FROM PQMs", sqLiteConnectionToByonicResults).ExecuteReader();
-            while (reader.Read())
+            using (SQLiteCommand command = new SQLiteCommand(@"SELECT CAST(Id AS INT), CAST(QueriesId AS INT), CAST(IsDecoy AS INT) FROM PQMs", sqLiteConnectionToByonicResults))
+            using (SQLiteDataReader reader = command.ExecuteReader())
             {
-                int pqmID = reader.GetInt32(0);
-                int pqmQueryID = reader.GetInt32(1);
-                int pqmIsDecoy = reader.GetInt32(2);
+                while (reader.Read())
+                {
+                    int pqmID = reader.GetInt32(0);
+                    int pqmQueryID = reader.GetInt32(1);
+                    int pqmIsDecoy = reader.GetInt32(2);
 
-                if (pqmQueryID == previousPSMQueryID)
-                {
-                    // Another match for the same query
-                    if (pqmIsDecoy == 0)
+                    if (pqmQueryID == previousPSMQueryID)
                     {
-                        // A target match in the same query, so this query is not decoy-only
-                        queryHasOnlyDecoys = false;
+                        // Another match for the same query
+                        if (pqmIsDecoy == 0)
+                        {
+                            // A target match in the same query, so this query is not decoy-only
+                            queryHasOnlyDecoys = false;
+                        }
                     }
-                }
-                else
-                {
-                    // A new query starts; keep the previous one if it held only decoys
-                    if (queryHasOnlyDecoys && firstPeptideInQueryID >= 0)
+                    else
                     {
-                        decoyPSMIDs.Add(firstPeptideInQueryID);
+                        // A new query starts; keep the previous one if it held only decoys
+                        if (queryHasOnlyDecoys && firstPeptideInQueryID >= 0)
+                        {
+                            decoyPSMIDs.Add(firstPeptideInQueryID);
+                        }
+                        previousPSMQueryID = pqmQueryID;
+                        firstPeptideInQueryID = pqmID;
+                        queryHasOnlyDecoys = pqmIsDecoy == 1;
                     }
-                    previousPSMQueryID = pqmQueryID;
-                    firstPeptideInQueryID = pqmID;
-                    queryHasOnlyDecoys = pqmIsDecoy == 1;
                 }
             }
             if (queryHasOnlyDecoys && firstPeptideInQueryID >= 0)
@@ -1524,12 +1533,14 @@ namespace LantaRa.Nodes
             List<int> decoyProteinIDs = new List<int>();
 
             string sqlQuery = @"SELECT DISTINCT CAST(ProteinsID AS INT) FROM PQMs WHERE PQMs.Id IN (" + StringUtils.ConvertListToString(decoyPSMIds, ',') + ")";
-            SQLiteDataReader reader = new SQLiteCommand(sqlQuery, sqLiteConnectionToByonicResults).ExecuteReader();
-
-            while (reader.Read())
+            using (SQLiteCommand command = new SQLiteCommand(sqlQuery, sqLiteConnectionToByonicResults))
+            using (SQLiteDataReader reader = command.ExecuteReader())
             {
-                int decoyProteinID = reader.GetInt32(0);
-                decoyProteinIDs.Add(decoyProteinID);
+                while (reader.Read())
+                {
+                    int decoyProteinID = reader.GetInt32(0);
+                    decoyProteinIDs.Add(decoyProteinID);
+                }
             }
 
             return decoyProteinIDs;
@@ -1605,72 +1616,75 @@ namespace LantaRa.Nodes
                 byonicProteins = ParseProteinsFromByonicDB(sqLiteConnectionToByonicResults, decoyProteinIDs);
             }
 
-            SQLiteDataReader reader = new SQLiteCommand(sqlQueryString, sqLiteConnectionToByonicResults).ExecuteReader();
-            while (reader.Read())
+            using (SQLiteCommand command = new SQLiteCommand(sqlQueryString, sqLiteConnectionToByonicResults))
+            using (SQLiteDataReader reader = command.ExecuteReader())
             {
-                // Read values from database
-                int pqmID = reader.GetInt32(0);
-                int pqmSpectrumID = reader.GetInt32(1);
-                string pqmPeptide = reader.GetString(2);
-                double pqmScore = reader.GetDouble(3);
-                double pqmDeltaScore = reader.GetDouble(4);
-                double pqmDeltaModScore = reader.GetDouble(5);
-                int pqmOffByX = !reader.IsDBNull(6) ? reader.GetInt32(6) : 0;
-                int pqmPrimaryByonicProteinID = reader.GetInt32(7);
-                int pqmNumberOfMissedCleavages = reader.GetInt32(8);
-                double pqmPosteriorErrorProbability = reader.GetDouble(9);
-                int pqmProteinStartPosition = reader.GetInt32(10);
-                int pqmProteinEndPosition = reader.GetInt32(11);
-                int pqmSequenceLength = reader.GetInt32(12);
-                double ppmError = reader.GetDouble(13);
-
-                bool isPeptideAtNTerminusOfItsProtein = pqmProteinStartPosition == 1 || pqmProteinStartPosition == 2;
-                bool isPeptideAtCTerminusOfItsProtein = (pqmSequenceLength - pqmProteinEndPosition == 0 || pqmSequenceLength - pqmProteinEndPosition == 1);
-
-                // Construct this peptide hit
-                PeptideHit psm = ProcessingServices.PeptideHitService.CreatePeptideHit(pqmPeptide, 0, 0, (short)pqmNumberOfMissedCleavages, 1);
-
-                // Assign values
-                psm.AddScore(Scores["AbsLogProbability"].ScoreID, -Math.Log10(pqmPosteriorErrorProbability));
-                psm.AddScore(Scores["ByonicScore"].ScoreID, pqmScore);
-                psm.AddScore(Scores["DeltaByonicScore"].ScoreID, pqmDeltaScore);
-                psm.AddScore(Scores["DeltaModScore"].ScoreID, pqmDeltaModScore);
-
-                // PQM-specific
-                if (pqmPosteriorErrorProbability <= 0.01)
+                while (reader.Read())
                 {
-                    psm.Confidence = PeptideHitConfidenceLevel.High;
-                }
-                else if (pqmPosteriorErrorProbability <= 0.05)
-                {
-                    psm.Confidence = PeptideHitConfidenceLevel.Medium;
-                }
-                else
-                {
-                    psm.Confidence = PeptideHitConfidenceLevel.Low;
-                }
+                    // Read values from database
+                    int pqmID = reader.GetInt32(0);
+                    int pqmSpectrumID = reader.GetInt32(1);
+                    string pqmPeptide = reader.GetString(2);
+                    double pqmScore = reader.GetDouble(3);
+                    double pqmDeltaScore = reader.GetDouble(4);
+                    double pqmDeltaModScore = reader.GetDouble(5);
+                    int pqmOffByX = !reader.IsDBNull(6) ? reader.GetInt32(6) : 0;
+                    int pqmPrimaryByonicProteinID = reader.GetInt32(7);
+                    int pqmNumberOfMissedCleavages = reader.GetInt32(8);
+                    double pqmPosteriorErrorProbability = reader.GetDouble(9);
+                    int pqmProteinStartPosition = reader.GetInt32(10);
+                    int pqmProteinEndPosition = reader.GetInt32(11);
+                    int pqmSequenceLength = reader.GetInt32(12);
+                    double ppmError = reader.GetDouble(13);
 
-                // Set protein information
-                if (!decoy)
-                {
-                    PopulateProteinInfoAndConfidenceForGoodPSM(sqLiteConnectionToByonicResults, pqmPrimaryByonicProteinID, psm, byonicProteins);
-                }
-                else
-                {
-                    PopulateProteinInfoAndConfidenceForDecoyPSM(pqmPrimaryByonicProteinID, psm, byonicProteins);
-                }
+                    bool isPeptideAtNTerminusOfItsProtein = pqmProteinStartPosition == 1 || pqmProteinStartPosition == 2;
+                    bool isPeptideAtCTerminusOfItsProtein = (pqmSequenceLength - pqmProteinEndPosition == 0 || pqmSequenceLength - pqmProteinEndPosition == 1);
 
-                // Retrieve modifications
-                string glycanCompositionString = ParseModsAndGlycansForPSMFromByonicDB(sqLiteConnectionToByonicResults, pqmID, psm, pqmPeptide, isPeptideAtNTerminusOfItsProtein, isPeptideAtCTerminusOfItsProtein);
+                    // Construct this peptide hit
+                    PeptideHit psm = ProcessingServices.PeptideHitService.CreatePeptideHit(pqmPeptide, 0, 0, (short)pqmNumberOfMissedCleavages, 1);
 
-                MiscUtils.AddToDictionary(psmsByByonicSpectrumID, pqmSpectrumID, psm);
-                if (!string.IsNullOrEmpty(glycanCompositionString))
-                {
-                    glycanCompositionsByPDpsmID.Add(psm.PeptideID, glycanCompositionString);
+                    // Assign values
+                    psm.AddScore(Scores["AbsLogProbability"].ScoreID, -Math.Log10(pqmPosteriorErrorProbability));
+                    psm.AddScore(Scores["ByonicScore"].ScoreID, pqmScore);
+                    psm.AddScore(Scores["DeltaByonicScore"].ScoreID, pqmDeltaScore);
+                    psm.AddScore(Scores["DeltaModScore"].ScoreID, pqmDeltaModScore);
+
+                    // PQM-specific
+                    if (pqmPosteriorErrorProbability <= 0.01)
+                    {
+                        psm.Confidence = PeptideHitConfidenceLevel.High;
+                    }
+                    else if (pqmPosteriorErrorProbability <= 0.05)
+                    {
+                        psm.Confidence = PeptideHitConfidenceLevel.Medium;
+                    }
+                    else
+                    {
+                        psm.Confidence = PeptideHitConfidenceLevel.Low;
+                    }
+
+                    // Set protein information
+                    if (!decoy)
+                    {
+                        PopulateProteinInfoAndConfidenceForGoodPSM(sqLiteConnectionToByonicResults, pqmPrimaryByonicProteinID, psm, byonicProteins);
+                    }
+                    else
+                    {
+                        PopulateProteinInfoAndConfidenceForDecoyPSM(pqmPrimaryByonicProteinID, psm, byonicProteins);
+                    }
+
+                    // Retrieve modifications
+                    string glycanCompositionString = ParseModsAndGlycansForPSMFromByonicDB(sqLiteConnectionToByonicResults, pqmID, psm, pqmPeptide, isPeptideAtNTerminusOfItsProtein, isPeptideAtCTerminusOfItsProtein);
+
+                    MiscUtils.AddToDictionary(psmsByByonicSpectrumID, pqmSpectrumID, psm);
+                    if (!string.IsNullOrEmpty(glycanCompositionString))
+                    {
+                        glycanCompositionsByPDpsmID.Add(psm.PeptideID, glycanCompositionString);
+                    }
+                    offByXByPDpsmID.Add(psm.PeptideID, pqmOffByX);
+                    positionInProteinByPDpsmID.Add(psm.PeptideID, pqmProteinStartPosition);
+                    ppmErrorsByPDpsmID.Add(psm.PeptideID, ppmError);
                 }
-                offByXByPDpsmID.Add(psm.PeptideID, pqmOffByX);
-                positionInProteinByPDpsmID.Add(psm.PeptideID, pqmProteinStartPosition);
-                ppmErrorsByPDpsmID.Add(psm.PeptideID, ppmError);
             }
         }
 
@@ -1685,13 +1699,16 @@ namespace LantaRa.Nodes
             string sqlQuery = @"SELECT CAST(ProteinsFoundAmbiguous.ProteinsId AS INT) FROM ProteinsFoundAmbiguous "
                               + " WHERE ProteinsFoundId = " + primaryProteinID + GetProteinDecoyAndClauseFilter();
 
-            SQLiteDataReader reader = new SQLiteCommand(sqlQuery, sqLiteConnectionToByonicResults).ExecuteReader();
-            while (reader.Read())
+            using (SQLiteCommand command = new SQLiteCommand(sqlQuery, sqLiteConnectionToByonicResults))
+            using (SQLiteDataReader reader = command.ExecuteReader())
             {
-                int ambiguousProteinID = reader.GetInt32(0);
-                if (byonicProteins.PDProteinIDsByByonicProteinID.ContainsKey(ambiguousProteinID))
+                while (reader.Read())
                 {
-                    psm.AddProteinID(byonicProteins.PDProteinIDsByByonicProteinID[ambiguousProteinID]);
+                    int ambiguousProteinID = reader.GetInt32(0);
+                    if (byonicProteins.PDProteinIDsByByonicProteinID.ContainsKey(ambiguousProteinID))
+                    {
+                        psm.AddProteinID(byonicProteins.PDProteinIDsByByonicProteinID[ambiguousProteinID]);
+                    }
                 }
             }
         }
@@ -1713,83 +1730,86 @@ namespace LantaRa.Nodes
                     FROM Modifications JOIN PQMsPeptideToModifications ON Modifications.Id = PQMsPeptideToModifications.ModificationsId
                     WHERE PQMsPeptideToModifications.PQMsId = " + byonicPSMID;
 
-            SQLiteDataReader reader = new SQLiteCommand(sqlQuery, sqLiteConnectionToByonicResults).ExecuteReader();
-            while (reader.Read())
+            using (SQLiteCommand command = new SQLiteCommand(sqlQuery, sqLiteConnectionToByonicResults))
+            using (SQLiteDataReader reader = command.ExecuteReader())
             {
-                int unimodAccession = reader.GetInt32(0);
-                string shortName = reader.GetString(1);
-                List<double> monoMassShiftList = StringUtils.ParseListOfDoubles(reader.GetString(2), ',');
-                double monoMassShiftTotal = reader.GetDouble(3);
-                string classification = reader.GetString(4);
-                string composition = reader.GetString(5);
-                int position = reader.GetInt32(6);
+                while (reader.Read())
+                {
+                    int unimodAccession = reader.GetInt32(0);
+                    string shortName = reader.GetString(1);
+                    List<double> monoMassShiftList = StringUtils.ParseListOfDoubles(reader.GetString(2), ',');
+                    double monoMassShiftTotal = reader.GetDouble(3);
+                    string classification = reader.GetString(4);
+                    string composition = reader.GetString(5);
+                    int position = reader.GetInt32(6);
 
-                AminoAcidModificationPositionType aaModificationPositionType;
-                char residue = '-';
-                if (position == 0)
-                {
-                    aaModificationPositionType = isPeptideAtNTerminusOfProtein ? AminoAcidModificationPositionType.AnyNTerminus : AminoAcidModificationPositionType.PeptideNTerminus;
-                }
-                else if (position == sequence.Length + 1)
-                {
-                    aaModificationPositionType = isPeptideAtCTerminusOfProtein ? AminoAcidModificationPositionType.AnyCTerminus : AminoAcidModificationPositionType.PeptideCTerminus;
-                }
-                else
-                {
-                    aaModificationPositionType = AminoAcidModificationPositionType.Any;
-                    residue = sequence[position - 1];
-                }
-
-                bool isOnFirstResidue = position == 0 || position == 1;
-                bool isOnLastResidue = position == sequence.Length || position == sequence.Length + 1;
-
-                string massDetailString = "";
-                if (classification == "wild")
-                {
-                    foreach (double massDetailDouble in monoMassShiftList)
+                    AminoAcidModificationPositionType aaModificationPositionType;
+                    char residue = '-';
+                    if (position == 0)
                     {
-                        massDetailString += StringUtils.GetSignedDoubleString(massDetailDouble);
+                        aaModificationPositionType = isPeptideAtNTerminusOfProtein ? AminoAcidModificationPositionType.AnyNTerminus : AminoAcidModificationPositionType.PeptideNTerminus;
                     }
-                }
-                else if (!string.IsNullOrEmpty(classification) && !string.IsNullOrEmpty(composition))
-                {
-                    massDetailString = '{' + composition + '}';
-                    glycanCompositionString += (string.IsNullOrWhiteSpace(glycanCompositionString) ? "" : "; ") + composition;
-                }
-                else if (!string.IsNullOrEmpty(shortName))
-                {
-                    massDetailString = shortName;
-                }
-                else
-                {
-                    foreach (double massDetailDouble in monoMassShiftList)
+                    else if (position == sequence.Length + 1)
                     {
-                        massDetailString += "[" + StringUtils.GetSignedDoubleString(massDetailDouble) + "]";
+                        aaModificationPositionType = isPeptideAtCTerminusOfProtein ? AminoAcidModificationPositionType.AnyCTerminus : AminoAcidModificationPositionType.PeptideCTerminus;
                     }
-                }
+                    else
+                    {
+                        aaModificationPositionType = AminoAcidModificationPositionType.Any;
+                        residue = sequence[position - 1];
+                    }
 
-                // Get mod by trying steps of increasing generality
-                AAModification mod = GetMod(shortName, aaModificationPositionType, monoMassShiftTotal, unimodAccession, residue, isOnFirstResidue, isOnLastResidue);
-                if (mod == null)
-                {
-                    // This is a new modification; try to construct and map it, validating the mass delta and unimod index along the way
-                    mod = new AAModification(massDetailString, monoMassShiftTotal, monoMassShiftTotal, "", "", new int[0], massDetailString, aaModificationPositionType, true, false);
+                    bool isOnFirstResidue = position == 0 || position == 1;
+                    bool isOnLastResidue = position == sequence.Length || position == sequence.Length + 1;
+
+                    string massDetailString = "";
+                    if (classification == "wild")
+                    {
+                        foreach (double massDetailDouble in monoMassShiftList)
+                        {
+                            massDetailString += StringUtils.GetSignedDoubleString(massDetailDouble);
+                        }
+                    }
+                    else if (!string.IsNullOrEmpty(classification) && !string.IsNullOrEmpty(composition))
+                    {
+                        massDetailString = '{' + composition + '}';
+                        glycanCompositionString += (string.IsNullOrWhiteSpace(glycanCompositionString) ? "" : "; ") + composition;
+                    }
+                    else if (!string.IsNullOrEmpty(shortName))
+                    {
+                        massDetailString = shortName;
+                    }
+                    else
+                    {
+                        foreach (double massDetailDouble in monoMassShiftList)
+                        {
+                            massDetailString += "[" + StringUtils.GetSignedDoubleString(massDetailDouble) + "]";
+                        }
+                    }
+
+                    // Get mod by trying steps of increasing generality
+                    AAModification mod = GetMod(shortName, aaModificationPositionType, monoMassShiftTotal, unimodAccession, residue, isOnFirstResidue, isOnLastResidue);
+                    if (mod == null)
+                    {
+                        // This is a new modification; try to construct and map it, validating the mass delta and unimod index along the way
+                        mod = new AAModification(massDetailString, monoMassShiftTotal, monoMassShiftTotal, "", "", new int[0], massDetailString, aaModificationPositionType, true, false);
                     
-                    // Map modification checks unimod if unimodAccession is non-zero
-                    ProcessingServices.AAModificationRepository.MapModification(mod);
+                        // Map modification checks unimod if unimodAccession is non-zero
+                        ProcessingServices.AAModificationRepository.MapModification(mod);
 
-                    // The modification may get mapped to another existing one if unimod matches
-                    // Pick it up, because we can now set the long name amongst other values
-                    mod = ProcessingServices.AAModificationRepository.GetModificationByName(mod.Abbreviation, aaModificationPositionType);
-                }
+                        // The modification may get mapped to another existing one if unimod matches
+                        // Pick it up, because we can now set the long name amongst other values
+                        mod = ProcessingServices.AAModificationRepository.GetModificationByName(mod.Abbreviation, aaModificationPositionType);
+                    }
 
-                if (aaModificationPositionType == AminoAcidModificationPositionType.Any)
-                {
-                    psm.AddModification(new PeptideModification(mod.ID, position - 1));
-                }
-                else
-                {
-                    psm.AddTerminalModification(new PeptideTerminalModification(mod.ID, aaModificationPositionType));
+                    if (aaModificationPositionType == AminoAcidModificationPositionType.Any)
+                    {
+                        psm.AddModification(new PeptideModification(mod.ID, position - 1));
+                    }
+                    else
+                    {
+                        psm.AddTerminalModification(new PeptideTerminalModification(mod.ID, aaModificationPositionType));
+                    }
                 }
             }
 

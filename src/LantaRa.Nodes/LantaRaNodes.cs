@@ -430,8 +430,10 @@ namespace LantaRa.Nodes
             foreach (string s in str.Split(separator))
             {
                 double val;
-                Double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out val);
-                list.Add(val);
+                if (Double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out val))
+                {
+                    list.Add(val);
+                }
             }
             return list;
         }

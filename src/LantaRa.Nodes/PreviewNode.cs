@@ -528,7 +528,10 @@ namespace LantaRa.Nodes
             }
             Log.InfoFormat("Using Preview at " + GetPreviewConsoleExeFilePath());
             Log.InfoFormat(@"--------------- Begin --version ---------------");
-            SystemUtils.LaunchExe(GetPreviewConsoleExeFilePath(), new List<string> { "--version" }, false, PreviewVersionOutputHandler).WaitForExit();
+            using (Process versionProcess = SystemUtils.LaunchExe(GetPreviewConsoleExeFilePath(), new List<string> { "--version" }, false, PreviewVersionOutputHandler))
+            {
+                versionProcess.WaitForExit();
+            }
             Log.InfoFormat(@"---------------- End --version ----------------");
 
             if (_spectraCount == 0)
@@ -563,10 +566,13 @@ namespace LantaRa.Nodes
                 throw;
             }
 
-            if (process == null || process.ExitCode != 0)
+            using (process)
             {
-                SendAndLogErrorMessage("ERROR: Preview execution failed.");
-                throw new MagellanProcessingException("ERROR: Preview execution failed.");
+                if (process == null || process.ExitCode != 0)
+                {
+                    SendAndLogErrorMessage("ERROR: Preview execution failed.");
+                    throw new MagellanProcessingException("ERROR: Preview execution failed.");
+                }
             }
 
             var recalMgfFilePath = CopyFileNextToMsf(".recal.mgf");
@@ -594,7 +600,10 @@ namespace LantaRa.Nodes
                 return;
 
             var hashtable = new Hashtable();
-            new JavaPropertyReader(hashtable).Parse(new FileStream(propertiesFilePathPreview, FileMode.Open, FileAccess.Read));
+            using (var propertiesStream = new FileStream(propertiesFilePathPreview, FileMode.Open, FileAccess.Read))
+            {
+                new JavaPropertyReader(hashtable).Parse(propertiesStream);
+            }
 
             PDWorkflowCreator.Create(ByonicWorkflowTemplateFilename,
                 suggestedWorkflowFilename,

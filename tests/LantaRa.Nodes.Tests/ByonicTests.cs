@@ -47,6 +47,21 @@ namespace LantaRa.Nodes.Tests
             Assert.DoesNotContain("Recalibrated ΔM [ppm]", host.Services.CustomDataService.Fields.Select(field => field.DisplayName));
             Assert.Equal(new[] { "AllPeptidesAssignmentsSent", "AllPeptidesAssignmentsSent", "ProcessingFinished" }, host.Events);
             Assert.Contains("Search successful.", SampleRun.MessagesOf(host));
+
+            // Done, the node holds none of the run's files open: not the .byspec2 it wrote, nor Byonic's .byrslt
+            Assert.DoesNotContain(SampleRun.OpenFiles(), file => file.StartsWith(Directory.GetCurrentDirectory()));
+        }
+
+        [Fact]
+        public void SpectrumWithoutHeaderIsLeftOut()
+        {
+            NodeHost host = SampleRun.Create(new ByonicNode());
+            MassSpectrumCollection spectra = NodeHost.ReadMgf("sample.mgf");
+            spectra[0].Header = null;
+            host.Run(spectra);
+
+            Assert.Equal("TVMENFVAFVDK", PsmOf(host.Assignments, 5).Sequence);
+            Assert.DoesNotContain(host.Assignments, assignment => assignment.SpectrumID == 1);
         }
 
         [Fact]

@@ -111,6 +111,7 @@ namespace LantaRa.Nodes.Tests
             try
             {
                 Assert.Equal(new List<double> { 15.994915, -1.5 }, StringUtils.ParseListOfDoubles("15.994915,-1.5", ','));
+                Assert.Equal(new List<double> { 15.994915 }, StringUtils.ParseListOfDoubles("15.994915,x", ','));
             }
             finally
             {

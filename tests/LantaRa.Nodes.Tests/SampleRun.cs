@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using LantaRa.Nodes.Host;
@@ -38,6 +39,15 @@ namespace LantaRa.Nodes.Tests
                 parameters.Add(new KeyValuePair<string, string>(entry.Substring(0, entry.IndexOf('=')), entry.Substring(entry.IndexOf('=') + 1)));
             }
             return new NodeHost(node, "sample.mgf", parameters);
+        }
+
+        // The files that this process still holds open, as the system lists them
+        public static List<string> OpenFiles()
+        {
+            using (Process list = Process.Start(new ProcessStartInfo("ls", "-l /proc/" + Process.GetCurrentProcess().Id + "/fd") { UseShellExecute = false, RedirectStandardOutput = true }))
+            {
+                return list.StandardOutput.ReadToEnd().Split('\n').Where(line => line.Contains(" -> ")).Select(line => line.Substring(line.IndexOf(" -> ") + 4)).ToList();
+            }
         }
 
         public static List<string> MessagesOf(NodeHost host)
