@@ -44,10 +44,8 @@ namespace LantaRa.Nodes.Tests
         // The files that this process still holds open, as the system lists them
         public static List<string> OpenFiles()
         {
-            using (Process list = Process.Start(new ProcessStartInfo("ls", "-l /proc/" + Process.GetCurrentProcess().Id + "/fd") { UseShellExecute = false, RedirectStandardOutput = true }))
-            {
-                return list.StandardOutput.ReadToEnd().Split('\n').Where(line => line.Contains(" -> ")).Select(line => line.Substring(line.IndexOf(" -> ") + 4)).ToList();
-            }
+            string list = SystemUtils.LaunchExeAndWaitForExit("ls", new List<string> { "-l", "/proc/" + Process.GetCurrentProcess().Id + "/fd" });
+            return list.Split('\n').Where(line => line.Contains(" -> ")).Select(line => line.Substring(line.IndexOf(" -> ") + 4)).ToList();
         }
 
         public static List<string> MessagesOf(NodeHost host)
